@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Library.BasePanels;
+using PELDEBEX.Client.Access.Proxy;
+using PELDEBEX.Client.Config;
+using PELDEBEX.Client.Framework.Generic;
+using PELDEBEX.Client.Global;
+using PELDEBEX.Library.BaseTreeList;
+using PELDEBEX.ServerCluster.Common;
+using PELDEBEX.ServerCluster.Opportunity;
+
+namespace Opportunity.LogPanel {
+	using Opportunity = PELDEBEX.ServerCluster.Opportunity.Opportunity;
+
+	public class FilteredLoadWorker : LoadWorker<Opportunity> {
+		private readonly IList<Guid> m_stages;
+
+		public FilteredLoadWorker(ITreeListHost<NewEventArgs<Opportunity>> host, IList<Guid> stages)
+			: base(host, ServerProvider.Server.OpportunityDB, ItemType.Oportunity) {
+			KeepAllRecord = true;
+			m_stages = stages;
+		}
+
+		protected override IList<NewEventArgs<Opportunity>> LoadDB(DateTime fromTimestamp) {
+			var opps = GetItems(fromTimestamp);
+			return opps.Select(GetArgs).ToList();
+		}
+
+		protected bool ShowMine { get; set;}
+		protected bool ShowOthers { get; set;}
+		protected bool ShowShared { get; set;}
+		
+		protected virtual IEnumerable<Opportunity> GetItems(DateTime fromTimestamp) {
+			// The filter is reloaded from saved config on every load, so changed choices apply on
+			// the next fetch without recreating the worker.
+			ResetFilter();
+			List<Opportunity> items = new List<Opportunity>();
+			// A null stage list is passed on as an empty list rather than null.
+			IList<Guid> stages = m_stages == null ? new List<Guid>() : m_stages;
+			// Results of the three reads are appended in order and not merged, so a record
+			// matching more than one enabled choice appears once per match.
+			if (ShowMine)
+				items.AddRange(ServerProvider.Server.OpportunityDB.ReadAssignedToMe(null, new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
+			// ShowOthers gates the created-by-me read.
+			if (ShowOthers)
+				items.AddRange(ServerProvider.Server.OpportunityDB.ReadCreatedByMe(null, new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
+			if (ShowShared)
+				items.AddRange(ServerProvider.Server.OpportunityDB.ReadSharedToMe(null, new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
+			return items;
+		}
+
+		protected virtual void ResetFilter() {
+			OpportunityFilter filter = OpportunityFilter.InstanceOf();
+			filter.LoadConfig();
+			ShowMine = filter.OppAssignedToMe;
+			ShowOthers = filter.OppCreatedByMe;
+			ShowShared = filter.OppSharedToMe;
+		}
+	}
+}
