@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Library.BasePanels;
+using PELDEBEX.Library.BasePanels;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Config;
 using PELDEBEX.Client.Framework.Generic;
@@ -17,7 +17,7 @@ namespace Opportunity.LogPanel {
 		private readonly IList<Guid> m_stages;
 
 		public FilteredLoadWorker(ITreeListHost<NewEventArgs<Opportunity>> host, IList<Guid> stages)
-			: base(host, ServerProvider.Server.OpportunityDB, ItemType.Oportunity) {
+			: base(host, ServerProvider.Server.OpportunityDB, ItemType.Opportunity) {
 			KeepAllRecord = true;
 			m_stages = stages;
 		}
@@ -41,21 +41,21 @@ namespace Opportunity.LogPanel {
 			// Results of the three reads are appended in order and not merged, so a record
 			// matching more than one enabled choice appears once per match.
 			if (ShowMine)
-				items.AddRange(ServerProvider.Server.OpportunityDB.ReadAssignedToMe(null, new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
+				items.AddRange(ServerProvider.Server.OpportunityDB.ReadAssignedToMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
 			// ShowOthers gates the created-by-me read.
 			if (ShowOthers)
-				items.AddRange(ServerProvider.Server.OpportunityDB.ReadCreatedByMe(null, new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
+				items.AddRange(ServerProvider.Server.OpportunityDB.ReadCreatedByMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
 			if (ShowShared)
-				items.AddRange(ServerProvider.Server.OpportunityDB.ReadSharedToMe(null, new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
+				items.AddRange(ServerProvider.Server.OpportunityDB.ReadSharedToMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
 			return items;
 		}
 
 		protected virtual void ResetFilter() {
 			OpportunityFilter filter = OpportunityFilter.InstanceOf();
 			filter.LoadConfig();
-			ShowMine = filter.OppAssignedToMe;
-			ShowOthers = filter.OppCreatedByMe;
-			ShowShared = filter.OppSharedToMe;
+			ShowMine = filter.OpportunityAssignedToMe;
+			ShowOthers = filter.OpportunityCreatedByMe;
+			ShowShared = filter.OpportunitySharedWithMe;
 		}
 	}
 }

@@ -19,7 +19,7 @@ namespace Opportunity.LogPanel {
 			filter.LoadConfig();
 			ShowMine = filter.SalesAssignedToMe;
 			ShowOthers = filter.SalesCreatedByMe;
-			ShowShared = filter.SalesSharedToMe;
+			ShowShared = filter.SalesSharedWithMe;
 		}
 	}
 }

@@ -24,7 +24,6 @@ using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Attributes;
 using PELDEBEX.Client.Framework.Generic;
 using PELDEBEX.Client.Access.Proxy;
-using PELDEBEX.Client.Framework.Background;
 using PELDEBEX.Client.Framework.Background.EventArgs;
 using PELDEBEX.Client.Framework.Background.Types;
 using PELDEBEX.Client.Framework.Default.EventArgs;
@@ -46,7 +45,7 @@ using System.Windows.Forms.VisualStyles;
 using System.Linq;
 using System.Drawing;
 
-using Library.BasePanels;
+using PELDEBEX.Library.BasePanels;
 using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.Client.Access.Cache;
 using PELDEBEX.ServerCluster.Opportunity;
@@ -213,11 +212,11 @@ namespace Opportunity.LogPanel
 
             //2. Filter 
             //FilterAssignedToMe = 1, FilterCreatedByMe = 2, FilterSharedToMe = 4 
-            if (filter.OppAssignedToMe)
+            if (filter.OpportunityAssignedToMe)
                 return assignees != null && assignees.Count > 0;
-            else if (filter.OppCreatedByMe)
+            else if (filter.OpportunityCreatedByMe)
                 return (assignees != null && assignees.Count > 0) || opportunity.OwnerId == Global.LoginUserId;
-            else if (filter.OppSharedToMe)
+            else if (filter.OpportunitySharedWithMe)
                 return opportunity.OwnerId != Global.LoginUserId && (assignees == null || assignees.Count == 0);
             else
                 return false;
@@ -296,9 +295,9 @@ namespace Opportunity.LogPanel
             filter.LoadConfig();
             // The default selection is a comma list of the flag values 1, 2 and 4. With Assigned
             // and Shared set it gives "1,4". With only Created set it gives ",2".
-            string defaultSelect = (filter.OppAssignedToMe ? "1" : string.Empty) +
-                            (filter.OppCreatedByMe ? ",2" : string.Empty) +
-                            (filter.OppSharedToMe ? ",4" : string.Empty);
+            string defaultSelect = (filter.OpportunityAssignedToMe ? "1" : string.Empty) +
+                            (filter.OpportunityCreatedByMe ? ",2" : string.Empty) +
+                            (filter.OpportunitySharedWithMe ? ",4" : string.Empty);
 
             // The position of each entry must stay in step with the indexes 0, 1 and 2 that
             // OnShowChanged reads.
@@ -511,7 +510,7 @@ namespace Opportunity.LogPanel
                 return;
 
             TreeListParam param = new TreeListParam(destItem);
-            PELDEBEX.Client.DragDrop.Facade.doDropAction(this, param);
+            PELDEBEX.Client.DragDrop.Facade.DoDropAction(this, param);
         }
         #endregion 
 
@@ -577,7 +576,7 @@ namespace Opportunity.LogPanel
             else
             {
                 Tuple<string, Guid>[] users = PELDEBEX.Client.Access.Cache.Shared.UserDB.ReadAll().Select(x => new Tuple<string, Guid>(x.Name, x.Id)).ToArray();
-                using (frmChooseUsers dialog = new frmChooseUsers(users))
+                using (FrmChooseUser dialog = new FrmChooseUser(users))
                 {
                     dialog.SetSelectedUsers(ServerProvider.Server.OpportunityDB.GetAssignees(Selection.First().Item.Id));
                     if (dialog.ShowDialog(Global.FrmMain) == DialogResult.OK)
@@ -611,9 +610,9 @@ namespace Opportunity.LogPanel
             var items = edit.GetItems();
 
             OpportunityFilter filter = OpportunityFilter.InstanceOf();
-            filter.OppAssignedToMe = (items[0].CheckState == System.Windows.Forms.CheckState.Checked);
-            filter.OppCreatedByMe = (items[1].CheckState == System.Windows.Forms.CheckState.Checked);
-            filter.OppSharedToMe = (items[2].CheckState == System.Windows.Forms.CheckState.Checked);
+            filter.OpportunityAssignedToMe = (items[0].CheckState == System.Windows.Forms.CheckState.Checked);
+            filter.OpportunityCreatedByMe = (items[1].CheckState == System.Windows.Forms.CheckState.Checked);
+            filter.OpportunitySharedWithMe = (items[2].CheckState == System.Windows.Forms.CheckState.Checked);
             filter.SaveConfig();
 
             RefreshData();
@@ -844,27 +843,27 @@ namespace Opportunity.LogPanel
         protected virtual void InitDrop()
         {
             //Add supported drops
-            PELDEBEX.Client.DragDrop.Facade.addSupportedDrop(
+            PELDEBEX.Client.DragDrop.Facade.AddSupportedDrop(
                 this, typeof(NewEmailEventArgs), 10, "email", "emails",
                 DropEffect, DropEmail);
-            PELDEBEX.Client.DragDrop.Facade.addSupportedDrop(
+            PELDEBEX.Client.DragDrop.Facade.AddSupportedDrop(
                 this, typeof(EmailDragItem), 10, "email", "emails",
                 DropEffect, DropEmail);
 
-            PELDEBEX.Client.DragDrop.Facade.addSupportedDrop(
+            PELDEBEX.Client.DragDrop.Facade.AddSupportedDrop(
                 this, typeof(NewCalendarEventArgs), 10, "calendar", "calendar",
                 DropEffect, DropCalendar);
-            PELDEBEX.Client.DragDrop.Facade.addSupportedDrop(
+            PELDEBEX.Client.DragDrop.Facade.AddSupportedDrop(
                 this, typeof(CalendarDragItem), 10, "calendar", "calendar",
                 DropEffect, DropCalendar);
 
-            PELDEBEX.Client.DragDrop.Facade.addSupportedDrop(
+            PELDEBEX.Client.DragDrop.Facade.AddSupportedDrop(
                 this, typeof(NewNoteEventArgs), 10, "note", "notes",
                 DropEffect, DropNote);
-            PELDEBEX.Client.DragDrop.Facade.addSupportedDrop(
+            PELDEBEX.Client.DragDrop.Facade.AddSupportedDrop(
                 this, typeof(NoteDragItem), 10, "note", "notes",
                 DropEffect, DropNote);
-            PELDEBEX.Client.DragDrop.Facade.addSupportedDrop(
+            PELDEBEX.Client.DragDrop.Facade.AddSupportedDrop(
                 this, typeof(TaskDragItem), 10, "note", "notes",
                 DropEffect, DropTask);
         }

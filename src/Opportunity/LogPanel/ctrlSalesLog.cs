@@ -135,7 +135,7 @@ namespace Opportunity.LogPanel
 
             // Items owned by someone else pass only when they have no assignees at all; null and
             // an empty list both count as none.
-            if (filter.SalesSharedToMe && opportunity.OwnerId != Global.LoginUserId)
+            if (filter.SalesSharedWithMe && opportunity.OwnerId != Global.LoginUserId)
                 return assignees == null || assignees.Count == 0;
 
             // With no option checked, or with the "mine" option alone and an item owned by someone
@@ -161,7 +161,7 @@ namespace Opportunity.LogPanel
             string checkedDefaultValue = string.Concat(
                                     filter.SalesAssignedToMe ? "1" : string.Empty,
                                     filter.SalesCreatedByMe ? ",2" : string.Empty,
-                                    filter.SalesSharedToMe ? ",4" : string.Empty);
+                                    filter.SalesSharedWithMe ? ",4" : string.Empty);
 
             ShowOptions = AddCommandItem(new string[] { LanguageService.GetString("Task.Button.ShowOptions.Assigned"), LanguageService.GetString("Task.Button.ShowOptions.Mine"), LanguageService.GetString("Task.Button.ShowOptions.Shared") }, "Sale.Button.ShowOptions", "Sale.Button.ShowOptions.Hint", -1, true, true, checkedDefaultValue, OnShowChanged, x => { x.Enabled = true; });
 
@@ -229,8 +229,8 @@ namespace Opportunity.LogPanel
                 return;
 
             }
-            Tuple<string, Guid>[] users = Shared.UserDB.ReadAll().Select(x => new Tuple<string, Guid>(x.Name, x.Id)).ToArray();
-            using (frmChooseUsers dialog = new frmChooseUsers(users))
+            Tuple<string, Guid>[] users = PELDEBEX.Client.Access.Cache.Shared.UserDB.ReadAll().Select(x => new Tuple<string, Guid>(x.Name, x.Id)).ToArray();
+            using (FrmChooseUser dialog = new FrmChooseUser(users))
             {
                 // The dialog is preset from the first selected item's assignees; the Assign button
                 // is enabled only for a single selection.
@@ -264,7 +264,7 @@ namespace Opportunity.LogPanel
             // captions in InitControls. Reordering the captions changes the meaning.
             filter.SalesAssignedToMe = (items[0] as DevExpress.XtraEditors.Controls.CheckedListBoxItem).CheckState == CheckState.Checked ? true : false;
             filter.SalesCreatedByMe = (items[1] as DevExpress.XtraEditors.Controls.CheckedListBoxItem).CheckState == CheckState.Checked ? true : false;
-            filter.SalesSharedToMe = (items[2] as DevExpress.XtraEditors.Controls.CheckedListBoxItem).CheckState == CheckState.Checked ? true : false;
+            filter.SalesSharedWithMe = (items[2] as DevExpress.XtraEditors.Controls.CheckedListBoxItem).CheckState == CheckState.Checked ? true : false;
             // The filter is saved before the refresh because DoesPassFilter and GetLoadWorker
             // reload it from configuration.
             filter.SaveConfig();

@@ -19,7 +19,6 @@ using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Attributes;
 using PELDEBEX.Client.Framework.Background.EventArgs;
 using PELDEBEX.Client.Framework.Background.Types;
-using PELDEBEX.Client.Framework.BaseWorker;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Default.EventArgs;
 using PELDEBEX.Client.Framework.DragDrop;
@@ -35,9 +34,7 @@ using PELDEBEX.Client.Global;
 using PELDEBEX.Client.Framework.Calendar.Action.EventArgs;
 using PELDEBEX.Client.Framework.Note.Action.EventArgs;
 using PELDEBEX.Client.Framework.Tasks;
-using PELDEBEX.Client.Framework.Attachment.Action.EventArgs;
 using PELDEBEX.Library.BasePanels;
-using PELDEBEX.Library.BaseWorker;
 using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.ServerCluster.Client;
 using PELDEBEX.ServerCluster.Common;
@@ -64,6 +61,13 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
         #endregion
 
         #region CTOR
+        public CtrlOpportunityLog() : this(ServerProvider.Server.OpportunityDB, ControlIconList.Opportunity, "Opportunity.Editor.Modules.OpportunityEditor", "Opportunity.Module.Preview")
+        {
+            InitializeComponent();
+            AddToolBar();
+            InitDrop();
+        }
+
         protected CtrlOpportunityLog(IBaseDB<PELDEBEX.ServerCluster.Opportunity.Opportunity> database,
                                      int iconIndex, string viewModule, string previewModule) : base(database, iconIndex, viewModule, previewModule)
         {
@@ -459,7 +463,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
 
             // A confirmation prompt appears only when the selection reaches the configured size.
             // Smaller deletes go ahead without asking. Anything other than Yes cancels the delete.
-            if (Selection.Count >= Config.ClientPrompt.Prompt.LogItemsConfirmDelete && PELDEBEXMessageBox.Show(this, string.Format("DELETE_X_ITEMS_MSG_SCOPED", Selection.Count, ItemNamePlural.ToLower()), "CONFIRM_DELETE_TITLE", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+            if (Selection.Count >= Config.ClientPrompt.Prompt.LogItemsConfirmDelete && PELDEBEXMessageBox.Show(this, string.Format(LanguageService.GetString("DELETE_X_ITEMS_MSG_SCOPED"), Selection.Count, ItemNamePlural.ToLower()), LanguageService.GetString("CONFIRM_DELETE_TITLE"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return false;
 
             // Items are only marked as removed on the server. The rows are expected to go through

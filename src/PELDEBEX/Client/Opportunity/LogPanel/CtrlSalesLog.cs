@@ -37,6 +37,14 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
 
         private BarSubItem FilterMenuItem { get; set; }
 
+        public CtrlSalesLog() : base(ServerProvider.Server.OpportunityDB, ControlIconList.Sales, "Opportunity.Editor.Modules.OpportunityEditor", "Opportunity.Module.SalePreview")
+        {
+            InitializeComponent();
+            InitializeCommands();
+            SubscribeTreeEvents();
+            InitDrop();
+        }
+
         private void SubscribeTreeEvents()
         {
             m_lvwList.CompareNodeValues += OnCompareNodeValues;
@@ -165,7 +173,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             // threshold. Smaller selections are removed without asking.
             if (base.Selection.Count >= PELDEBEX.Client.Config.ClientPrompt.Prompt.LogItemsConfirmDelete)
             {
-                if (PELDEBEXMessageBox.Show(this, string.Format("IDS_REMOVE_QUERY_2ARGS", base.Selection.Count, this.ItemNamePlural.ToLower()), "IDS_REMOVE_SALES", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                if (PELDEBEXMessageBox.Show(this, string.Format(LanguageService.GetString("IDS_REMOVE_QUERY_2ARGS"), base.Selection.Count, this.ItemNamePlural.ToLower()), LanguageService.GetString("IDS_REMOVE_SALES"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                     return false;
             }
 

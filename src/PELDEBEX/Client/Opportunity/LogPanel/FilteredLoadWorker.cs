@@ -12,6 +12,8 @@ using PELDEBEX.ServerCluster.Opportunity;
 
 namespace PELDEBEX.Client.Opportunity.LogPanel {
     public class FilteredLoadWorker : LoadWorker<ServerCluster.Opportunity.Opportunity> {
+        public FilteredLoadWorker(ITreeListHost<NewEventArgs<ServerCluster.Opportunity.Opportunity>> host) : base(host, ServerProvider.Server.OpportunityDB, ServerCluster.Common.ItemType.Opportunity) {
+        }
         public IList<Guid> StageIds { get; set; }
         protected override IList<NewEventArgs<ServerCluster.Opportunity.Opportunity>> LoadDB(DateTime fromTimestamp) {
             var result = ReadFromDB(fromTimestamp);

@@ -1,0 +1,10 @@
+using PELDEBEX.Client.Framework.DragDrop;
+using PELDEBEX.Client.Framework.Calendar.Action.EventArgs;
+
+namespace PELDEBEX.Client.Framework.Calendar.Action.DragItems
+{
+    public class CalendarDragItem : DragItem
+    {
+        public CalendarDragItem(NewCalendarEventArgs[] items) : base(items) { }
+    }
+}

@@ -1,0 +1,10 @@
+using PELDEBEX.Client.Framework.DragDrop;
+using PELDEBEX.Client.Framework.Generic;
+
+namespace PELDEBEX.Client.Framework.Tasks
+{
+    public class TaskDragItem : DragItem
+    {
+        public TaskDragItem(NewEventArgs<ServerCluster.Task.Task>[] items) : base(items) { }
+    }
+}

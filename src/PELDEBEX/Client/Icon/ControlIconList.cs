@@ -1,0 +1,21 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace PELDEBEX.Client.Icon
+{
+    /// <summary>The program's icons by index: blank placeholder images.</summary>
+    public static class ControlIconList
+    {
+        public const int Open = 0, Assign = 1, Find = 2, Filter = 3, Copy = 4, Paste = 5, Delete = 6, Opportunity = 7, Sales = 8, Lead = 9;
+
+        public static ImageList ImageList { get; } = Create();
+
+        private static ImageList Create()
+        {
+            var list = new ImageList();
+            for (int i = 0; i <= Lead; i++)
+                list.Images.Add(new Bitmap(16, 16));
+            return list;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using PELDEBEX.ServerCluster.Common;
+
+namespace PELDEBEX.ServerCluster.Calendar
+{
+    public class Calendar : ItemBase { }
+}

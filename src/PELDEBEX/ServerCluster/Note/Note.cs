@@ -1,0 +1,6 @@
+using PELDEBEX.ServerCluster.Common;
+
+namespace PELDEBEX.ServerCluster.Note
+{
+    public class Note : ItemBase { }
+}

@@ -1,0 +1,6 @@
+using PELDEBEX.ServerCluster.Common;
+
+namespace PELDEBEX.ServerCluster.Task
+{
+    public class Task : ItemBase { }
+}
