@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Config;
 using PELDEBEX.Client.Framework;
+using Newtonsoft.Json.Linq;
 using PELDEBEX.Server.Stub;
 using Xunit;
 
@@ -61,6 +62,32 @@ namespace PELDEBEX.Tests
             form.Show();
             Pump();
             return panel;
+        }
+
+        /// <summary>Changes the server's data file, as another user would, and waits until the panels have taken it.</summary>
+        protected void EditData(Action<JObject> change, Func<bool> taken)
+        {
+            var json = JObject.Parse(File.ReadAllText(DataFile));
+            change(json);
+            File.WriteAllText(DataFile, json.ToString());
+            PumpUntil(taken);
+        }
+
+        protected static JObject Opportunity(JObject json, string name)
+        {
+            return json["Opportunities"].Cast<JObject>().Single(x => (string)x["Name"] == name);
+        }
+
+        protected static void PumpUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++)
+                Pump();
+            Assert.True(done());
+        }
+
+        protected static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(target, args);
         }
 
         protected static void Pump()

@@ -2,5 +2,6 @@ using PELDEBEX.ServerCluster.Common;
 
 namespace PELDEBEX.ServerCluster.Calendar
 {
+    [System.Serializable]
     public class Calendar : ItemBase { }
 }

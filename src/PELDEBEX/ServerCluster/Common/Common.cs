@@ -19,6 +19,7 @@ namespace PELDEBEX.ServerCluster.Common
     }
 
     /// <summary>An item of the server: an opportunity, a task, an e-mail, ...</summary>
+    [Serializable]
     public abstract class ItemBase
     {
         public Guid Id { get; set; }
@@ -28,6 +29,7 @@ namespace PELDEBEX.ServerCluster.Common
     }
 
     /// <summary>The reference to an entity: its type and id.</summary>
+    [Serializable]
     public class EntityBase
     {
         public EntityBase() { }

@@ -2,5 +2,6 @@ using PELDEBEX.ServerCluster.Common;
 
 namespace PELDEBEX.ServerCluster.Email
 {
+    [System.Serializable]
     public class Email : ItemBase { }
 }

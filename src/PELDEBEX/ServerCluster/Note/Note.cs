@@ -2,5 +2,6 @@ using PELDEBEX.ServerCluster.Common;
 
 namespace PELDEBEX.ServerCluster.Note
 {
+    [System.Serializable]
     public class Note : ItemBase { }
 }

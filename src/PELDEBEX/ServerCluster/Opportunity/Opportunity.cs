@@ -10,6 +10,7 @@ namespace PELDEBEX.ServerCluster.Opportunity
 
     public enum OpportunityMessageType { Created, Updated, Deleted }
 
+    [Serializable]
     public class Opportunity : ItemBase
     {
         public DateTime CreatedOn { get; set; }

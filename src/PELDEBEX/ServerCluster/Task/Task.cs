@@ -2,5 +2,6 @@ using PELDEBEX.ServerCluster.Common;
 
 namespace PELDEBEX.ServerCluster.Task
 {
+    [System.Serializable]
     public class Task : ItemBase { }
 }

@@ -16,6 +16,7 @@ namespace PELDEBEX.Client.Framework.DragDrop
     }
 
     /// <summary>Dragged items: a drop hands on their array.</summary>
+    [Serializable]
     public abstract class DragItem
     {
         protected DragItem(Array items) { Items = items; }

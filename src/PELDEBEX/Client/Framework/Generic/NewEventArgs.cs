@@ -4,6 +4,7 @@ using PELDEBEX.ServerCluster.Common;
 namespace PELDEBEX.Client.Framework.Generic
 {
     /// <summary>An item as the lists show it: raised for a user, known or not yet loaded.</summary>
+    [Serializable]
     public class NewEventArgs : EventArgs
     {
         public NewEventArgs(ItemBase item, Guid userId, bool isKnown)
@@ -23,6 +24,7 @@ namespace PELDEBEX.Client.Framework.Generic
         public string UID { get { return Item.Id.ToString(); } }
     }
 
+    [Serializable]
     public class NewEventArgs<T> : NewEventArgs where T : ItemBase
     {
         public NewEventArgs(T item, Guid userId, bool isKnown) : base(item, userId, isKnown) { }

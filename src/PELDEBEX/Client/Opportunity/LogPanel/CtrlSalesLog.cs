@@ -98,11 +98,11 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
 
             // The three filters are alternatives: any checked one that matches makes the entry
             // visible. With none checked, nothing passes.
-            if (_salesFilter.OpportunityAssignedToMe && assignedTo != null && assignedTo.Contains(Global.Global.LoginUserId))
+            if (_salesFilter.SalesAssignedToMe && assignedTo != null && assignedTo.Contains(Global.Global.LoginUserId))
                 return true;
-            else if (_salesFilter.OpportunityCreatedByMe && e.OwnerId == Global.Global.LoginUserId)
+            else if (_salesFilter.SalesCreatedByMe && e.OwnerId == Global.Global.LoginUserId)
                 return true;
-            else if (_salesFilter.OpportunitySharedWithMe && e.OwnerId != Global.Global.LoginUserId && (assignedTo == null || !assignedTo.Contains(Global.Global.LoginUserId)))
+            else if (_salesFilter.SalesSharedWithMe && e.OwnerId != Global.Global.LoginUserId && (assignedTo == null || !assignedTo.Contains(Global.Global.LoginUserId)))
                 return true;
 
             return false;

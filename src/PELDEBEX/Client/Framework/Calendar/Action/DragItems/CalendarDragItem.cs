@@ -3,6 +3,7 @@ using PELDEBEX.Client.Framework.Calendar.Action.EventArgs;
 
 namespace PELDEBEX.Client.Framework.Calendar.Action.DragItems
 {
+    [System.Serializable]
     public class CalendarDragItem : DragItem
     {
         public CalendarDragItem(NewCalendarEventArgs[] items) : base(items) { }
