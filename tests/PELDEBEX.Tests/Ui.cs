@@ -85,9 +85,24 @@ namespace PELDEBEX.Tests
             Assert.True(done());
         }
 
+        /// <summary>Drops the data on the row, as the mouse would.</summary>
+        protected static void DropOn(Control panel, string name, IDataObject data)
+        {
+            var item = List(panel).Items.Cast<ListViewItem>().Single(x => x.SubItems[1].Text == name);
+            var point = List(panel).PointToScreen(new System.Drawing.Point(item.Bounds.Left + 5, item.Bounds.Top + 3));
+            Call(List(panel), "OnDragDrop", new DragEventArgs(data, 0, point.X, point.Y, DragDropEffects.All, DragDropEffects.Link));
+        }
+
+        protected static DataObject Data(Type type, object value)
+        {
+            var data = new DataObject();
+            data.SetData(type, value);
+            return data;
+        }
+
         protected static object Call(object target, string method, params object[] args)
         {
-            return target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(target, args);
+            return target.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).First(x => x.Name == method && x.GetParameters().Length == args.Length).Invoke(target, args);
         }
 
         protected static void Pump()
@@ -165,6 +180,7 @@ namespace PELDEBEX.Tests
             foreach (var form in Application.OpenForms.Cast<Form>().ToList())
                 form.Dispose();
             ServerProvider.Server = null;
+            Client.Global.Global.FrmMain = null;
             File.Delete(DataFile);
         }
     }

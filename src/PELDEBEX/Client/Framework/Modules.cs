@@ -167,7 +167,7 @@ namespace PELDEBEX.Client.Framework
 
         public static void PerformAction<T, TKey>(string module, TKey key, object sender, NewEventArgs<T> e) where T : ItemBase
         {
-            PerformAction(module, key.ToString(), sender, e);
+            PerformAction(module, key.ToString(), sender, (System.EventArgs)e);
         }
     }
 }
