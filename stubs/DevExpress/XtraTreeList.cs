@@ -103,7 +103,7 @@ namespace DevExpress.XtraTreeList
 
         public TreeList()
         {
-            m_view.SmallImageList = new ImageList();
+            m_view.SmallImageList = new ImageList { ColorDepth = ColorDepth.Depth32Bit };
             Controls.Add(m_view);
             m_view.ColumnClick += OnColumnClick;
             m_view.SelectedIndexChanged += (s, e) => { if (!m_building && SelectionChanged != null) SelectionChanged(this, EventArgs.Empty); };
