@@ -53,7 +53,11 @@ namespace PELDEBEX.Server.Stub
 
         private ServerData Read()
         {
-            var data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(m_path), JsonSettings);
+            string text;
+            // Read without locking out whoever is editing the file.
+            using (var reader = new StreamReader(new FileStream(m_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                text = reader.ReadToEnd();
+            var data = JsonConvert.DeserializeObject<ServerData>(text, JsonSettings);
             data.Users.ForEach(u => u.EntityType = EntityType.User);
             return data;
         }
