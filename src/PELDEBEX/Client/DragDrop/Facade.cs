@@ -17,8 +17,6 @@ namespace PELDEBEX.Client.DragDrop
         {
             public Type DataType;
             public int Priority;
-            public string Name;
-            public string Action;
             public DropEffectHandler Effect;
             public DropHandler Drop;
         }
@@ -33,7 +31,7 @@ namespace PELDEBEX.Client.DragDrop
                 s_drops[control] = drops = new List<SupportedDrop>();
                 control.Disposed += (s, e) => s_drops.Remove(control);
             }
-            drops.Add(new SupportedDrop { DataType = dataType, Priority = priority, Name = name, Action = action, Effect = effect, Drop = drop });
+            drops.Add(new SupportedDrop { DataType = dataType, Priority = priority, Effect = effect, Drop = drop });
         }
 
         /// <summary>Drops the clipboard's data, as a drag would.</summary>

@@ -31,7 +31,6 @@ namespace PELDEBEX.Client.Framework
             public object Owner;
             public string Key;
             public ActionHandler Handler;
-            public bool Background;
             public Func<object, object, System.EventArgs> Message;
             public SynchronizationContext Context;
         }
@@ -55,19 +54,19 @@ namespace PELDEBEX.Client.Framework
             return module;
         }
 
-        public void AddSupportedAction(object owner, string key, ActionHandler handler, bool background)
+        public void AddSupportedAction(object owner, string key, ActionHandler handler)
         {
             lock (m_registrations)
-                m_registrations.Add(new Registration { Owner = owner, Key = key, Handler = handler, Background = background });
+                m_registrations.Add(new Registration { Owner = owner, Key = key, Handler = handler });
         }
 
-        /// <summary>Server messages of this type about a T reach the handler as MessageReceivedArgs, on the thread that registered it unless in the background.</summary>
+        /// <summary>Server messages of this type about a T reach the handler as MessageReceivedArgs, on the thread that registered it.</summary>
         public void AddSupportedEvent<T, TMessage>(TMessage messageType, ActionHandler handler, bool background = false)
         {
             Func<object, object, System.EventArgs> message = (type, item) =>
                 type is TMessage && Equals(type, messageType) && item is T ? new MessageReceivedArgs<T, TMessage>((T)item, messageType) : null;
             lock (m_registrations)
-                m_registrations.Add(new Registration { Owner = handler.Target, Key = messageType.ToString(), Handler = handler, Background = background, Message = message, Context = SynchronizationContext.Current });
+                m_registrations.Add(new Registration { Owner = handler.Target, Key = messageType.ToString(), Handler = handler, Message = message, Context = SynchronizationContext.Current });
         }
 
         private List<Registration> Registrations()
@@ -79,13 +78,7 @@ namespace PELDEBEX.Client.Framework
         internal void Perform(string key, object sender, System.EventArgs e)
         {
             foreach (var registration in Registrations().Where(x => x.Message == null && x.Key == key))
-            {
-                var handler = registration.Handler;
-                if (registration.Background)
-                    ThreadPool.QueueUserWorkItem(_ => handler(key, sender, e));
-                else
-                    handler(key, sender, e);
-            }
+                registration.Handler(key, sender, e);
         }
 
         internal void Raise(object messageType, object item)
@@ -96,7 +89,7 @@ namespace PELDEBEX.Client.Framework
                 if (args == null)
                     continue;
                 var handler = registration.Handler;
-                if (registration.Background || registration.Context == null)
+                if (registration.Context == null)
                     handler(registration.Key, this, args);
                 else
                     registration.Context.Post(_ => handler(registration.Key, this, args), null);

@@ -116,7 +116,7 @@ namespace PELDEBEX.Library.BasePanels
 
         protected void AddSupportedAction(string key, ActionHandler handler, bool background = false)
         {
-            ModuleInfo.AddSupportedAction(this, key, handler, background);
+            ModuleInfo.AddSupportedAction(this, key, handler);
         }
 
         /// <summary>Fills the row of a listed item again.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework.Default.EventArgs;
@@ -57,34 +56,21 @@ namespace PELDEBEX.Library.BasePanels
             m_list = list;
         }
 
-        /// <summary>Links each item; then, with refreshRow, fills the item's row again. In the background the links are recorded on a pool thread and the row is filled on the owner's thread.</summary>
+        /// <summary>Links each item; then, with refreshRow, fills the item's row again.</summary>
         public void Run(LinkEventArgs<T, TLinked> args, bool refreshRow, bool background, Form owner)
         {
-            Action link = () =>
-            {
-                foreach (var linked in args.LinkedItems)
-                    ServerProvider.Server.ItemRelationDB.Add(new ItemRelation
-                    {
-                        LeftType = (EntityType)Enum.Parse(typeof(EntityType), args.ItemType.ToString()),
-                        LeftId = args.Item.Id,
-                        RightType = (ItemType)Enum.Parse(typeof(ItemType), args.LinkedType.ToString()),
-                        RightId = linked.Item.Id,
-                        OwnerId = Client.Global.Global.LoginUserId
-                    });
-            };
-            Action refresh = () =>
-            {
-                var row = m_list.FindArgs(args.Item.Id.ToString());
-                if (refreshRow && row != null)
-                    m_list.UpdateArgs(row);
-            };
-            if (!background)
-            {
-                link();
-                refresh();
-            }
-            else
-                ThreadPool.QueueUserWorkItem(_ => { link(); owner.BeginInvoke(refresh); });
+            foreach (var linked in args.LinkedItems)
+                ServerProvider.Server.ItemRelationDB.Add(new ItemRelation
+                {
+                    LeftType = (EntityType)Enum.Parse(typeof(EntityType), args.ItemType.ToString()),
+                    LeftId = args.Item.Id,
+                    RightType = (ItemType)Enum.Parse(typeof(ItemType), args.LinkedType.ToString()),
+                    RightId = linked.Item.Id,
+                    OwnerId = Client.Global.Global.LoginUserId
+                });
+            var row = m_list.FindArgs(args.Item.Id.ToString());
+            if (refreshRow && row != null)
+                m_list.UpdateArgs(row);
         }
     }
 }

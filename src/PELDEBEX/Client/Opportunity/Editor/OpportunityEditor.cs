@@ -12,7 +12,7 @@ namespace PELDEBEX.Client.Opportunity.Editor
     {
         public void RegisterHandlers()
         {
-            ModuleInfoCollection.InstanceOf().ForType(GetType()).AddSupportedAction(this, StandardKeys.OpenItem.ToString(), OnOpenItem, false);
+            ModuleInfoCollection.InstanceOf().ForType(GetType()).AddSupportedAction(this, StandardKeys.OpenItem.ToString(), OnOpenItem);
         }
 
         private EventArgs OnOpenItem(string key, object sender, EventArgs e)
