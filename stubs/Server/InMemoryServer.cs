@@ -1,6 +1,6 @@
 // Stand-in for the CRM server: keeps the data of a JSON file in memory, answers the client's DB calls from it,
-// applies the client's changes and pushes Created/Updated/Deleted opportunity messages, also when the file is
-// edited on disk while the program runs (that stands for other users' changes).
+// applies the client's changes, writes them back to the file, and pushes Created/Updated/Deleted opportunity
+// messages, also when the file is edited on disk while the program runs (that stands for other users' changes).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,17 +65,17 @@ namespace PELDEBEX.Server.Stub
         /// <summary>Takes the file's data and tells the client what changed in it, as other users' changes.</summary>
         private void Reload()
         {
-            ServerData data = null;
-            for (int i = 0; data == null && i < 10; i++)
-            {
-                try { data = Read(); }
-                catch (Exception) { Thread.Sleep(100); } // the file may still be being written
-            }
-            if (data == null)
-                return;
             var messages = new List<ServerMessageEventArgs>();
-            lock (m_lock)
+            lock (m_lock) // not while the server writes the file itself
             {
+                ServerData data = null;
+                for (int i = 0; data == null && i < 10; i++)
+                {
+                    try { data = Read(); }
+                    catch (Exception) { Thread.Sleep(100); } // the file may still be being written
+                }
+                if (data == null)
+                    return;
                 var old = m_data.Opportunities.ToDictionary(x => x.Id);
                 m_data = data;
                 foreach (var opp in data.Opportunities)
@@ -96,6 +96,12 @@ namespace PELDEBEX.Server.Stub
                 messages.AddRange(old.Values.Where(x => !x.IsRemoved).Select(x => Message(OpportunityMessageType.Deleted, x)));
             }
             messages.ForEach(Send);
+        }
+
+        /// <summary>Writes the data back to the file, in the form that Read reads, so that the file stays the server's store.</summary>
+        private void Save()
+        {
+            File.WriteAllText(m_path, JsonConvert.SerializeObject(m_data, Formatting.Indented, JsonSettings));
         }
 
         private static T Clone<T>(T value)
@@ -131,7 +137,7 @@ namespace PELDEBEX.Server.Stub
             return opp;
         }
 
-        /// <summary>Applies a change to one opportunity and sends the message about it.</summary>
+        /// <summary>Applies a change to one opportunity, writes it to the file and sends the message about it.</summary>
         private void Change(Guid id, OpportunityMessageType type, Action<Opportunity> change)
         {
             ServerMessageEventArgs message;
@@ -139,6 +145,7 @@ namespace PELDEBEX.Server.Stub
             {
                 var opp = Find(id);
                 change(opp);
+                Save();
                 message = Message(type, opp);
             }
             Send(message);
@@ -230,6 +237,7 @@ namespace PELDEBEX.Server.Stub
                 if (relation.LeftType == EntityType.Opportunity && Find(relation.LeftId).IsRemoved)
                     throw new ArgumentException("The opportunity " + relation.LeftId + " has been removed");
                 m_data.ItemRelations.Add(Clone(relation));
+                Save();
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -222,21 +223,26 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void ServerMessagesAddUpdateAndRemoveRows()
+        public void ServerMessagesAddUpdateAndRemoveRowsAndTheClientsOwnRemoveIsKept()
         {
             var panel = Show<CtrlOpportunityLog>();
+            Select(panel, "Office fit-out");
+            Answer(() => Button(panel, "Remove").PerformClick(), Reply(DialogResult.Yes));
 
             EditData(json =>
             {
-                var added = (JObject)Opportunity(json, "Office fit-out").DeepClone();
+                var added = (JObject)Opportunity(json, "Support renewal").DeepClone();
                 added["Id"] = Id(0x1ff);
                 added["Name"] = "New deal";
                 ((JArray)json["Opportunities"]).Add(added);
                 Opportunity(json, "Warehouse scanners")["SaleAmount"] = 31000;
             }, () => Names(panel).Contains("New deal") && Rows(panel).Any(x => x[6] == "31000"));
+            Pump();
+            Assert.DoesNotContain("Office fit-out", Names(panel));
+            Assert.True((bool)Opportunity(JObject.Parse(File.ReadAllText(DataFile)), "Office fit-out")["IsRemoved"]);
 
-            Server.OpportunityDB.Delete(OfficeFitOut);
-            PumpUntil(() => !Names(panel).Contains("Office fit-out"));
+            Server.OpportunityDB.Delete(Id(0x1ff));
+            PumpUntil(() => !Names(panel).Contains("New deal"));
         }
 
         [Fact]
