@@ -49,13 +49,13 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void ListsTheOpenOnesThatTheFirstSetFlagPassesWithTheirColumns()
+        public void ListsTheOpenOnesThatASetFlagPassesWithTheirColumns()
         {
             var panel = Show<ctrlOpportunityLog>();
 
-            Assert.Equal(new[] { "Warehouse scanners", "Office fit-out" }, Names(panel));
+            Assert.Equal(new[] { "Support renewal", "Warehouse scanners", "Office fit-out", "Training days" }, Names(panel));
             Assert.Equal(new[] { "", "Office fit-out", "01/15/2027", "New Business", "Prospecting", "12000", "EUR", "Bob Baker", "Northwind Traders, Dan Doyle" },
-                Rows(panel).Last());
+                Rows(panel).Single(x => x[1] == "Office fit-out"));
             Assert.Equal(Icon(ControlIconList.Opportunity), Icon(panel, "Office fit-out"));
         }
 
@@ -79,14 +79,23 @@ namespace PELDEBEX.Tests
             Control panel = sales ? (Control)Show<ctrlSalesLog>() : Show<ctrlOpportunityLog>();
             var options = ((ToolStripDropDownButton)Button(panel, "Show")).DropDownItems.Cast<ToolStripMenuItem>().ToList();
             Assert.Equal(new[] { "Assigned:False", "Mine:True", "Shared:True" }, options.Select(x => x.Text + ":" + x.Checked));
-            Assert.Equal(sales ? new[] { "Server upgrade", "Network audit" } : new[] { "Support renewal", "Office fit-out" }, Names(panel));
+            Assert.Equal(sales ? new[] { "Server upgrade", "Network audit" } : new[] { "Support renewal", "Office fit-out", "Training days" }, Names(panel));
 
             options[0].PerformClick();
 
             var saved = new OpportunityFilter();
             saved.LoadConfig();
             Assert.True(sales ? saved.SalesAssignedToMe : saved.OpportunityAssignedToMe);
-            Assert.Equal(sales ? new[] { "Printer lease", "Cloud backup", "Network audit" } : new[] { "Warehouse scanners", "Office fit-out" }, Names(panel));
+            Assert.Equal(sales ? new[] { "Server upgrade", "Printer lease", "Network audit" } : new[] { "Support renewal", "Warehouse scanners", "Office fit-out", "Training days" }, Names(panel));
+        }
+
+        [Fact]
+        public void AnItemThatTwoChoicesReadIsLoadedOnce()
+        {
+            Server.OpportunityDB.UpdateAssigneees(OfficeFitOut, new[] { Alice, Bob });
+            var panel = Show<ctrlOpportunityLog>();
+
+            Assert.Single(((PELDEBEX.Library.BasePanels.LoadWorker<Opp>)Call(panel, "GetLoadWorker")).Run(), x => x.Item.Id == OfficeFitOut);
         }
 
         [Fact]
@@ -159,10 +168,10 @@ namespace PELDEBEX.Tests
 
             Select(panel, "Office fit-out");
             Answer(() => Button(panel, "Delete").PerformClick(), Reply(DialogResult.No));
-            Assert.Equal(2, Names(panel).Count);
+            Assert.Equal(4, Names(panel).Count);
             Answer(() => Button(panel, "Delete").PerformClick(), Reply(DialogResult.Yes));
 
-            Assert.Equal(new[] { "Warehouse scanners" }, Names(panel));
+            Assert.Equal(new[] { "Support renewal", "Warehouse scanners", "Training days" }, Names(panel));
             Assert.Throws<ArgumentException>(() => Server.OpportunityDB.GetAssignees(OfficeFitOut));
             Client.Global.Global.LoginUserId = Bob;
             Assert.DoesNotContain(All(Show<ctrlSalesLog>()).OfType<ToolStrip>().SelectMany(x => x.Items.Cast<ToolStripItem>()), x => x.Text == "Delete");
@@ -202,23 +211,25 @@ namespace PELDEBEX.Tests
             }, () => Names(opportunities).Contains("New deal") && Names(sales).Contains("Office fit-out"));
             Pump();
 
-            Assert.Equal(new[] { "Warehouse scanners", "New deal" }, Names(opportunities));
-            Assert.Equal(new[] { "Office fit-out", "Printer lease 2", "Cloud backup", "Network audit" }, Names(sales));
+            Assert.Equal(new[] { "Support renewal", "Warehouse scanners", "New deal", "Training days" }, Names(opportunities));
+            Assert.Equal(new[] { "Office fit-out", "Server upgrade", "Printer lease 2", "Network audit" }, Names(sales));
 
             Server.OpportunityDB.Delete(Id(0x1ff));
             PumpUntil(() => !Names(opportunities).Contains("New deal"));
         }
 
         [Fact]
-        public void TheFirstSetFlagDecides()
+        public void EachSetFlagPassesTheItemsItMatches()
         {
             var panel = Show<ctrlOpportunityLog>();
             var names = new[] { "Office fit-out", "Support renewal", "Warehouse scanners", "Training days" };
 
-            SetFilter(true, false, true, false, false, false);
-            Assert.Equal(new[] { true, false, true, false }, Visible(panel, names));
-            SetFilter(false, true, true, false, false, false);
+            SetFilter(true, false, false, false, false, false);
+            Assert.Equal(new[] { false, false, true, false }, Visible(panel, names));
+            SetFilter(true, true, false, false, false, false);
             Assert.Equal(new[] { true, true, true, false }, Visible(panel, names));
+            SetFilter(false, true, true, false, false, false);
+            Assert.Equal(new[] { true, true, true, true }, Visible(panel, names));
             SetFilter(false, false, true, false, false, false);
             Assert.Equal(new[] { false, false, false, true }, Visible(panel, names));
             SetFilter(false, false, false, false, false, false);
@@ -227,13 +238,13 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void SalesShowOnlyClosedItemsAndTheFirstSetSalesFlagDecides()
+        public void SalesShowOnlyClosedItemsAndEachSetSalesFlagPassesTheItemsItMatches()
         {
             var panel = Show<ctrlSalesLog>();
             var names = new[] { "Server upgrade", "Printer lease", "Cloud backup", "Network audit" };
 
             SetFilter(false, false, false, true, true, false);
-            Assert.Equal(new[] { false, true, true, true }, Visible(panel, names));
+            Assert.Equal(new[] { true, true, false, true }, Visible(panel, names));
             SetFilter(false, false, false, false, true, true);
             Assert.Equal(new[] { true, false, false, true }, Visible(panel, names));
             Assert.Equal(new[] { false }, Visible(panel, "Office fit-out"));

@@ -245,6 +245,25 @@ namespace PELDEBEX.Tests
             PumpUntil(() => !Names(panel).Contains("New deal"));
         }
 
+        [Theory]
+        [InlineData(typeof(CtrlOpportunityLog), "Office fit-out", "Server upgrade")]
+        [InlineData(typeof(CtrlSalesLog), "Server upgrade", "Office fit-out")]
+        [InlineData(typeof(global::Opportunity.LogPanel.ctrlOpportunityLog), "Office fit-out", "Server upgrade")]
+        [InlineData(typeof(global::Opportunity.LogPanel.ctrlSalesLog), "Server upgrade", "Office fit-out")]
+        public void AnUpdateInAStageThatIsNotLoadedRefillsAListedRowAndAddsNone(Type panelType, string listed, string unlisted)
+        {
+            var panel = (Control)typeof(Ui).GetMethod("Show", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).MakeGenericMethod(panelType).Invoke(this, null);
+
+            EditData(json =>
+            {
+                Opportunity(json, listed)["StageId"] = Opportunity(json, unlisted)["StageId"] = Id(0x29);
+                Opportunity(json, listed)["Name"] = listed + " 2";
+            }, () => Names(panel).Contains(listed + " 2"));
+            Pump();
+
+            Assert.DoesNotContain(unlisted, Names(panel));
+        }
+
         [Fact]
         public void UpdatesMoveRowsByStageTheOtherWayRoundInTheSalesPanel()
         {

@@ -46,6 +46,21 @@ namespace PELDEBEX.Tests
         }
 
         [Theory]
+        [InlineData(typeof(CtrlSalesLog))]
+        [InlineData(typeof(global::Opportunity.LogPanel.ctrlSalesLog))]
+        public void SalesPanelsLoadTheItemsOfEveryWonStage(Type panelType)
+        {
+            EditData(json =>
+            {
+                ((JArray)json["OpportunityProperties"]).Add(new JObject { ["Id"] = Id(0x26), ["Name"] = "Won abroad", ["PropertyType"] = "Stage", ["IsCompletedWon"] = true });
+                Opportunity(json, "Server upgrade")["StageId"] = Id(0x26);
+            }, () => Server.OpportunityPropertyDB.LoadAll().Count == 8);
+            var panel = (Control)typeof(Ui).GetMethod("Show", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).MakeGenericMethod(panelType).Invoke(this, null);
+
+            Assert.Contains("Server upgrade", Names(panel));
+        }
+
+        [Theory]
         [InlineData(typeof(CtrlOpportunityLog))]
         [InlineData(typeof(CtrlSalesLog))]
         public void FilterShowsTheSavedChoiceAndAChangeIsSavedAndReloads(Type panelType)

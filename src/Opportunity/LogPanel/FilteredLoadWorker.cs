@@ -38,8 +38,8 @@ namespace Opportunity.LogPanel {
 			List<Opportunity> items = new List<Opportunity>();
 			// A null stage list is passed on as an empty list rather than null.
 			IList<Guid> stages = m_stages == null ? new List<Guid>() : m_stages;
-			// Results of the three reads are appended in order and not merged, so a record
-			// matching more than one enabled choice appears once per match.
+			// Results of the three reads are appended in order; a record matching more than one
+			// enabled choice is kept once, from its first read.
 			if (ShowMine)
 				items.AddRange(ServerProvider.Server.OpportunityDB.ReadAssignedToMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
 			// ShowOthers gates the created-by-me read.
@@ -47,7 +47,7 @@ namespace Opportunity.LogPanel {
 				items.AddRange(ServerProvider.Server.OpportunityDB.ReadCreatedByMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
 			if (ShowShared)
 				items.AddRange(ServerProvider.Server.OpportunityDB.ReadSharedToMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
-			return items;
+			return items.GroupBy(x => x.Id).Select(x => x.First());
 		}
 
 		protected virtual void ResetFilter() {

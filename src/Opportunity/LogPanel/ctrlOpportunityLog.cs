@@ -196,10 +196,9 @@ namespace Opportunity.LogPanel
         }
 
         /// <summary>
-        /// Decides whether an opportunity matches the saved show options. The flags are tested in a
-        /// fixed order and only the first one that is set decides. With Assigned and Shared both
-        /// checked, only the Assigned rule applies. With nothing checked, every opportunity is
-        /// rejected.
+        /// Decides whether an opportunity matches the saved show options. The flags are
+        /// alternatives: an opportunity passes when any set flag's rule accepts it. With nothing
+        /// checked, every opportunity is rejected.
         /// </summary>
         private bool DoesPassFilter(ServerCluster.Opportunity.Opportunity opportunity)
         {
@@ -212,10 +211,10 @@ namespace Opportunity.LogPanel
 
             //2. Filter 
             //FilterAssignedToMe = 1, FilterCreatedByMe = 2, FilterSharedToMe = 4 
-            if (filter.OpportunityAssignedToMe)
-                return assignees != null && assignees.Count > 0;
-            else if (filter.OpportunityCreatedByMe)
-                return (assignees != null && assignees.Count > 0) || opportunity.OwnerId == Global.LoginUserId;
+            if (filter.OpportunityAssignedToMe && assignees != null && assignees.Contains(Global.LoginUserId))
+                return true;
+            else if (filter.OpportunityCreatedByMe && ((assignees != null && assignees.Count > 0) || opportunity.OwnerId == Global.LoginUserId))
+                return true;
             else if (filter.OpportunitySharedWithMe)
                 return opportunity.OwnerId != Global.LoginUserId && (assignees == null || assignees.Count == 0);
             else
@@ -267,10 +266,12 @@ namespace Opportunity.LogPanel
                 return null;
 
             NewEventArgs<ServerCluster.Opportunity.Opportunity> found = m_lvwList.FindArgs(args.UID);
-            // LoadAll is indexed by the stage id. The stage must therefore exist in the property
-            // store, and it is read fresh from the server on each check.
-            if (found != null &&  ServerProvider.Server.OpportunityPropertyDB.LoadAll()[args.Item.StageId] != null &&
-                (ServerProvider.Server.OpportunityPropertyDB.LoadAll()[args.Item.StageId].IsCompletedWon || ServerProvider.Server.OpportunityPropertyDB.LoadAll()[args.Item.StageId].IsCompletedLost))
+            // The stage is read fresh from the server; a stage id missing from the property store
+            // gives null.
+            OpportunityProperty stage;
+            ServerProvider.Server.OpportunityPropertyDB.LoadAll().TryGetValue(args.Item.StageId, out stage);
+            if (found != null &&  stage != null &&
+                (stage.IsCompletedWon || stage.IsCompletedLost))
                 return base.OnItemRemoved(key, sender, e);
             else
                 return base.OnItemUpdated(key, sender, e);
@@ -693,10 +694,9 @@ namespace Opportunity.LogPanel
             
             row["SalesAmount"] = log.Item.SaleAmount;
             row["Currency"] = currencyName;
-            // The stage and type ids must both be present in m_properties, because First throws
-            // when there is no match.
-            row["Stage"] = m_properties.Values.Where(t => t.Id == log.Item.StageId).First().Name;
-            row["Type"] = m_properties.Values.Where(t => t.Id == log.Item.TypeId).First().Name;
+            // A stage or type id that is not in m_properties gives an empty name.
+            row["Stage"] = m_properties.Values.Where(t => t.Id == log.Item.StageId).Select(t => t.Name).FirstOrDefault() ?? String.Empty;
+            row["Type"] = m_properties.Values.Where(t => t.Id == log.Item.TypeId).Select(t => t.Name).FirstOrDefault() ?? String.Empty;
 
             row["LinkedTo"] = PopulateLinkedTo(log.Item);
             row["AssignedTo"] = PopulateAssignedTo(log.Item);

@@ -67,17 +67,12 @@ namespace Opportunity.LogPanel
             {
                 IList<Guid> ignoredStages = new List<Guid>();
 
-                // Only the first stage flagged completed-won and the first flagged completed-lost
-                // are passed to the worker, so with several such stages the worker gets fewer ids
-                // than IsArgsVisible checks. With none flagged the list is empty.
-                OpportunityProperty ignoredStage = m_properties.Values.FirstOrDefault(x => x.IsCompletedWon);
-
-                if (ignoredStage != null)
+                // Every stage flagged completed-won and every one flagged completed-lost is passed
+                // to the worker. With none flagged the list is empty.
+                foreach (OpportunityProperty ignoredStage in m_properties.Values.Where(x => x.IsCompletedWon))
                     ignoredStages.Add(ignoredStage.Id);
 
-                ignoredStage = m_properties.Values.FirstOrDefault(x => x.IsCompletedLost);
-
-                if (ignoredStage != null)
+                foreach (OpportunityProperty ignoredStage in m_properties.Values.Where(x => x.IsCompletedLost))
                     ignoredStages.Add(ignoredStage.Id);
 
                 OpportunityFilter filter = OpportunityFilter.InstanceOf();
@@ -123,10 +118,10 @@ namespace Opportunity.LogPanel
             // server round trip per item.
             IList<Guid> assignees = ServerProvider.Server.OpportunityDB.GetAssignees(opportunity.Id);
 
-            // When the assigned option is set it decides alone: any item with at least one
-            // assignee passes and the other two options are not consulted.
-            if (filter.SalesAssignedToMe)
-                return (assignees != null) && assignees.Count > 0;
+            // The options are alternatives: an item assigned to the user passes the assigned
+            // option; any other item is left to the other two options.
+            if (filter.SalesAssignedToMe && (assignees != null) && assignees.Contains(Global.LoginUserId))
+                return true;
 
             // Reached only for the user's own items, so the second half of the return is always
             // true and every owned item passes.
@@ -328,12 +323,11 @@ namespace Opportunity.LogPanel
             row["SalesAmount"] = log.Item.SaleAmount;
             row["Currency"] = currencyName;
 
-            // First throws when the type or stage id is not among the loaded properties, so every
-            // item must reference a loaded property.
-            string lookupType = m_properties.Values.First(t =>t.Id==log.Item.TypeId).Name;
+            // A type or stage id that is not among the loaded properties shows an empty name.
+            string lookupType = m_properties.Values.Where(t =>t.Id==log.Item.TypeId).Select(t => t.Name).FirstOrDefault() ?? string.Empty;
             row["Type"] = lookupType;
 
-            string lookupStage = m_properties.Values.First(t => t.Id == log.Item.StageId).Name;
+            string lookupStage = m_properties.Values.Where(t => t.Id == log.Item.StageId).Select(t => t.Name).FirstOrDefault() ?? string.Empty;
             row["Stage"] = lookupStage;
 
             row["LinkedTo"] = PopulateLinkedTo(log.Item);
@@ -396,11 +390,13 @@ namespace Opportunity.LogPanel
             {
                 // Only items absent from the list are considered here; they are added as new rows
                 // only when their stage is a completed-won or completed-lost stage, so other stage
-                // changes never insert a row. Indexing the loaded dictionary with a missing stage
-                // id throws before the null check can help.
-                if(ServerProvider.Server.OpportunityPropertyDB.LoadAll()[eventArgs.Item.StageId] != null && 
-                    (ServerProvider.Server.OpportunityPropertyDB.LoadAll()[eventArgs.Item.StageId].IsCompletedWon ||
-                    ServerProvider.Server.OpportunityPropertyDB.LoadAll()[eventArgs.Item.StageId].IsCompletedLost))
+                // changes never insert a row. A stage id missing from the loaded dictionary gives
+                // null.
+                OpportunityProperty stage;
+                ServerProvider.Server.OpportunityPropertyDB.LoadAll().TryGetValue(eventArgs.Item.StageId, out stage);
+                if(stage != null && 
+                    (stage.IsCompletedWon ||
+                    stage.IsCompletedLost))
                 {
                     return base.OnItemCreated(key, sender, e);
                 }

@@ -180,10 +180,13 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             // The stage collection is read again from the server here instead of using the cached
             // _stages. This means a stage added after the panel was built is still recognised.
             IDictionary<Guid, OpportunityProperty> stageColl = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+            // A stage id that the collection does not hold gives null.
+            OpportunityProperty stage;
+            stageColl.TryGetValue(args.Item.StageId, out stage);
             // An update for an item that is not in the list becomes a create, but only if its
             // stage is still open. For example, an item moved back from "lost" to an open stage
             // shows up again.
-            if (opp == null && (stageColl[args.Item.StageId] != null && !stageColl[args.Item.StageId].IsCompletedWon && !stageColl[args.Item.StageId].IsCompletedLost))
+            if (opp == null && (stage != null && !stage.IsCompletedWon && !stage.IsCompletedLost))
             {
                 return OnItemCreated(key, sender, e);
             }
@@ -191,7 +194,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             {
                 // An update that moves a listed item into a completed stage removes its row rather
                 // than refreshing it.
-                if (ItemType == ItemType.Opportunity && opp != null && (stageColl[args.Item.StageId] != null && (stageColl[args.Item.StageId].IsCompletedWon || stageColl[args.Item.StageId].IsCompletedLost)))
+                if (ItemType == ItemType.Opportunity && opp != null && (stage != null && (stage.IsCompletedWon || stage.IsCompletedLost)))
                 {
                     return OnItemRemoved(key, sender, e);
                 }

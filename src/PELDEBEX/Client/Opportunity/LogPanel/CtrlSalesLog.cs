@@ -64,15 +64,12 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
                 _worker = new SalesFilteredLoadWorker(this);
             }
 
-            // Only the first won stage and the first lost stage are passed to the worker, so at
-            // most two stage ids reach the load.
+            // Every won stage and every lost stage is passed to the worker.
             var stageIds = new List<Guid>();
             // _stages must already be loaded by InitializeCommands before the first load.
-            var stage = _stages.Values.FirstOrDefault(x => x.IsCompletedWon);
-            if (stage != null)
+            foreach (var stage in _stages.Values.Where(x => x.IsCompletedWon))
                 stageIds.Add(stage.Id);
-            stage = _stages.Values.FirstOrDefault(x => x.IsCompletedLost);
-            if (stage != null)
+            foreach (var stage in _stages.Values.Where(x => x.IsCompletedLost))
                 stageIds.Add(stage.Id);
             _worker.StageIds = stageIds;
 
@@ -385,15 +382,18 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             // Stages are reloaded on every update so that a stage defined after the panel opened
             // can still be matched.
             var stages = PELDEBEX.Client.Access.Proxy.ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+            // A stage id that the stages do not hold gives null.
+            OpportunityProperty stage;
+            stages.TryGetValue(obj.Item.StageId, out stage);
             if (args != null)
             {
                 // An entry already in the list whose stage is no longer won or lost is taken out,
                 // because this panel shows only closed opportunities.
-                if (stages[obj.Item.StageId] != null && !(stages[obj.Item.StageId].IsCompletedWon || stages[obj.Item.StageId].IsCompletedLost))
+                if (stage != null && !(stage.IsCompletedWon || stage.IsCompletedLost))
                     base.OnItemRemoved(key, sender, e);
                 return base.ItemUpdated(key, sender, e);
             }
-            else if (stages[obj.Item.StageId] != null && (stages[obj.Item.StageId].IsCompletedWon || stages[obj.Item.StageId].IsCompletedLost))
+            else if (stage != null && (stage.IsCompletedWon || stage.IsCompletedLost))
             {
                 return OnItemCreated(key, sender, e);
             }
