@@ -60,7 +60,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void SalesListsTheWonAndLostOnesThatTheFirstSetSalesFlagPasses()
+        public void SalesListsTheWonAndLostOnesThatASetSalesFlagPasses()
         {
             SetFilter(true, true, true, false, true, false);
             var panel = Show<ctrlSalesLog>();
