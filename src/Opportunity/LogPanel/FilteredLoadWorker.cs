@@ -27,9 +27,9 @@ namespace Opportunity.LogPanel {
 			return opps.Select(GetArgs).ToList();
 		}
 
-		protected bool ShowMine { get; set;}
-		protected bool ShowOthers { get; set;}
-		protected bool ShowShared { get; set;}
+		protected bool ShowAssignedToMe { get; set;}
+		protected bool ShowCreatedByMe { get; set;}
+		protected bool ShowSharedWithMe { get; set;}
 		
 		protected virtual IEnumerable<Opportunity> GetItems(DateTime fromTimestamp) {
 			// The filter is reloaded from saved config on every load, so changed choices apply on
@@ -40,12 +40,11 @@ namespace Opportunity.LogPanel {
 			IList<Guid> stages = m_stages == null ? new List<Guid>() : m_stages;
 			// Results of the three reads are appended in order; a record matching more than one
 			// enabled choice is kept once, from its first read.
-			if (ShowMine)
+			if (ShowAssignedToMe)
 				items.AddRange(ServerProvider.Server.OpportunityDB.ReadAssignedToMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
-			// ShowOthers gates the created-by-me read.
-			if (ShowOthers)
+			if (ShowCreatedByMe)
 				items.AddRange(ServerProvider.Server.OpportunityDB.ReadCreatedByMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
-			if (ShowShared)
+			if (ShowSharedWithMe)
 				items.AddRange(ServerProvider.Server.OpportunityDB.ReadSharedToMe(new List<Guid>(), stages, Global.LoginUserId, fromTimestamp));
 			return items.GroupBy(x => x.Id).Select(x => x.First());
 		}
@@ -53,9 +52,9 @@ namespace Opportunity.LogPanel {
 		protected virtual void ResetFilter() {
 			OpportunityFilter filter = OpportunityFilter.InstanceOf();
 			filter.LoadConfig();
-			ShowMine = filter.OpportunityAssignedToMe;
-			ShowOthers = filter.OpportunityCreatedByMe;
-			ShowShared = filter.OpportunitySharedWithMe;
+			ShowAssignedToMe = filter.OpportunityAssignedToMe;
+			ShowCreatedByMe = filter.OpportunityCreatedByMe;
+			ShowSharedWithMe = filter.OpportunitySharedWithMe;
 		}
 	}
 }

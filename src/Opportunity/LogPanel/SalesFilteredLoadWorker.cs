@@ -17,9 +17,9 @@ namespace Opportunity.LogPanel {
 		protected override void ResetFilter() {
 			OpportunityFilter filter = OpportunityFilter.InstanceOf();
 			filter.LoadConfig();
-			ShowMine = filter.SalesAssignedToMe;
-			ShowOthers = filter.SalesCreatedByMe;
-			ShowShared = filter.SalesSharedWithMe;
+			ShowAssignedToMe = filter.SalesAssignedToMe;
+			ShowCreatedByMe = filter.SalesCreatedByMe;
+			ShowSharedWithMe = filter.SalesSharedWithMe;
 		}
 	}
 }

@@ -19,24 +19,24 @@ namespace PELDEBEX.Client.Opportunity.LogPanel {
             var result = ReadFromDB(fromTimestamp);
             return result.Select(GetArgs).ToList();
         }
-        protected bool ShowMine { private get; set; }
-        protected bool ShowOthers { private get; set; }
-        protected bool ShowShared { private get; set; }
+        protected bool ShowAssignedToMe { private get; set; }
+        protected bool ShowCreatedByMe { private get; set; }
+        protected bool ShowSharedWithMe { private get; set; }
 
         private IEnumerable<ServerCluster.Opportunity.Opportunity> ReadFromDB(DateTime dateTime) {
             // Settings are reloaded on every load, so a change to the saved groups takes effect at
             // the next load without rebuilding the worker.
             ResetFilter();
-            // Results of the enabled groups are appended in order mine, created, shared with no
+            // Results of the enabled groups are appended in order assigned, created, shared with no
             // de-duplication, so an opportunity in several groups appears once per group.
             List<ServerCluster.Opportunity.Opportunity> result = new List<ServerCluster.Opportunity.Opportunity>();
             // A null stage list is passed on as an empty list, so the reads never receive null.
             var stageIds = StageIds ?? new List<Guid>();
-            if (ShowMine)
+            if (ShowAssignedToMe)
                 result.AddRange(ServerProvider.Server.OpportunityDB.ReadAssignedToMe(new List<Guid>(), stageIds, Global.Global.LoginUserId, dateTime));
-            if (ShowOthers)
+            if (ShowCreatedByMe)
                 result.AddRange(ServerProvider.Server.OpportunityDB.ReadCreatedByMe(new List<Guid>(), stageIds, Global.Global.LoginUserId, dateTime));
-            if (ShowShared)
+            if (ShowSharedWithMe)
                 result.AddRange(ServerProvider.Server.OpportunityDB.ReadSharedToMe(new List<Guid>(), stageIds, Global.Global.LoginUserId, dateTime));
             return result;
         }
@@ -48,9 +48,9 @@ namespace PELDEBEX.Client.Opportunity.LogPanel {
         protected virtual void ResetFilter() {
             OpportunityFilter filter = OpportunityFilter.InstanceOf();
             filter.LoadConfig();
-            ShowMine = filter.OpportunityAssignedToMe;
-            ShowOthers = filter.OpportunityCreatedByMe;
-            ShowShared = filter.OpportunitySharedWithMe;
+            ShowAssignedToMe = filter.OpportunityAssignedToMe;
+            ShowCreatedByMe = filter.OpportunityCreatedByMe;
+            ShowSharedWithMe = filter.OpportunitySharedWithMe;
         }
     }
 
