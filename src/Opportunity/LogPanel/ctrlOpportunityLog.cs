@@ -175,7 +175,6 @@ namespace Opportunity.LogPanel
         public override bool IsArgsVisible(NewEventArgs<ServerCluster.Opportunity.Opportunity> args)
         {
             bool isClosedStage = false;
-            IEnumerable<Guid> stageIds = new List<Guid>();
             // Closed stages are matched by id. An item whose stage is missing from m_properties is
             // treated as open.
             var closedStages = m_properties.Values.Where(x => x.PropertyType == OpportunityPropertyType.Stage && (x.IsCompletedLost || x.IsCompletedWon));

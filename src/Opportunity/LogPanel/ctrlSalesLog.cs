@@ -65,20 +65,20 @@ namespace Opportunity.LogPanel
             // InitControls must have loaded them before the first call.
             if (m_loadWorker == null)
             {
-                IList<Guid> ignoredStages = new List<Guid>();
+                IList<Guid> closedStageIds = new List<Guid>();
 
                 // Every stage flagged completed-won and every one flagged completed-lost is passed
                 // to the worker. With none flagged the list is empty.
-                foreach (OpportunityProperty ignoredStage in m_properties.Values.Where(x => x.IsCompletedWon))
-                    ignoredStages.Add(ignoredStage.Id);
+                foreach (OpportunityProperty closedStage in m_properties.Values.Where(x => x.IsCompletedWon))
+                    closedStageIds.Add(closedStage.Id);
 
-                foreach (OpportunityProperty ignoredStage in m_properties.Values.Where(x => x.IsCompletedLost))
-                    ignoredStages.Add(ignoredStage.Id);
+                foreach (OpportunityProperty closedStage in m_properties.Values.Where(x => x.IsCompletedLost))
+                    closedStageIds.Add(closedStage.Id);
 
                 OpportunityFilter filter = OpportunityFilter.InstanceOf();
                 filter.LoadConfig();
 
-                m_loadWorker = new SalesFilteredLoadWorker(this, new List<Guid>(ignoredStages));
+                m_loadWorker = new SalesFilteredLoadWorker(this, new List<Guid>(closedStageIds));
             }
 
             return m_loadWorker;
@@ -86,27 +86,26 @@ namespace Opportunity.LogPanel
 
         public override bool IsArgsVisible(NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity> args)
         {
-            bool isIgnore = false;
-            IEnumerable<Guid> ignoredStages = new List<Guid>();
+            bool isClosedStage = false;
             // Collects every stage marked completed won or lost, not just the first of each kind,
             // so an item in any such stage counts as completed here.
-            IEnumerable<OpportunityProperty> ignoreChecks = m_properties.Values.Where(x=>x.PropertyType==OpportunityPropertyType.Stage&&(x.IsCompletedLost||x.IsCompletedWon));
-            if (ignoreChecks!=null)
+            IEnumerable<OpportunityProperty> closedStages = m_properties.Values.Where(x=>x.PropertyType==OpportunityPropertyType.Stage&&(x.IsCompletedLost||x.IsCompletedWon));
+            if (closedStages!=null)
             {
-                foreach (OpportunityProperty id in ignoreChecks)
+                foreach (OpportunityProperty stage in closedStages)
                 {
-                    if (args.Item.StageId == id.Id)
+                    if (args.Item.StageId == stage.Id)
                     {
-                        isIgnore = true;
+                        isClosedStage = true;
                         break;
                     }
                 }
             }
-            bool isFiltered = DoesPassFilter(args.Item);
+            bool passFilter = DoesPassFilter(args.Item);
             // The item is shown only when it is known and its stage is one of the completed won or
             // lost stages; only then does the assignment filter decide. Open items always return
             // false.
-            return (args.IsKnown && isIgnore != false) ? isFiltered : false;
+            return args.IsKnown && isClosedStage && passFilter;
         }
 
         private bool DoesPassFilter(PELDEBEX.ServerCluster.Opportunity.Opportunity opportunity)
