@@ -139,10 +139,9 @@ namespace DevExpress.XtraBars
             }
         }
 
-        /// <summary>For a checked combo, the values of the checked entries.</summary>
+        /// <summary>For a checked combo, checks the entries whose values it lists.</summary>
         public object EditValue
         {
-            get { return CheckedCombo == null ? null : CheckedCombo.GetCheckedItems(); }
             set
             {
                 if (CheckedCombo == null)

@@ -52,12 +52,6 @@ namespace DevExpress.XtraEditors.Repository
             return m_items;
         }
 
-        /// <summary>The values of the checked entries, as "1, 4".</summary>
-        public object GetCheckedItems()
-        {
-            return string.Join(", ", m_items.Where(x => x.CheckState == CheckState.Checked).Select(x => x.Value));
-        }
-
         /// <summary>Checks the entries whose values stand in a comma list such as "1,4", and unchecks the others.</summary>
         public void SetCheckedItems(object value)
         {

@@ -606,7 +606,6 @@ namespace Opportunity.LogPanel
         private void OnShowChanged()
         {
             RepositoryItemCheckedComboBoxEdit edit = (RepositoryItemCheckedComboBoxEdit)ShowOptions.Edit;
-            var comboBoxValue = edit.GetCheckedItems();
             var items = edit.GetItems();
 
             OpportunityFilter filter = OpportunityFilter.InstanceOf();

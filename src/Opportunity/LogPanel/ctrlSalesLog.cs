@@ -250,15 +250,14 @@ namespace Opportunity.LogPanel
         
         private void OnShowChanged()
         {
-            var getCheckedItems = ShowOptions.Edit as DevExpress.XtraEditors.Repository.RepositoryItemCheckedComboBoxEdit;
-            var checkedItems = getCheckedItems.GetCheckedItems();
-            var items = getCheckedItems.GetItems();
+            var edit = ShowOptions.Edit as DevExpress.XtraEditors.Repository.RepositoryItemCheckedComboBoxEdit;
+            var items = edit.GetItems();
             OpportunityFilter filter = OpportunityFilter.InstanceOf();
             // Items are read by position: 0 assigned, 1 mine, 2 shared, matching the order of the
             // captions in InitControls. Reordering the captions changes the meaning.
-            filter.SalesAssignedToMe = (items[0] as DevExpress.XtraEditors.Controls.CheckedListBoxItem).CheckState == CheckState.Checked ? true : false;
-            filter.SalesCreatedByMe = (items[1] as DevExpress.XtraEditors.Controls.CheckedListBoxItem).CheckState == CheckState.Checked ? true : false;
-            filter.SalesSharedWithMe = (items[2] as DevExpress.XtraEditors.Controls.CheckedListBoxItem).CheckState == CheckState.Checked ? true : false;
+            filter.SalesAssignedToMe = items[0].CheckState == CheckState.Checked;
+            filter.SalesCreatedByMe = items[1].CheckState == CheckState.Checked;
+            filter.SalesSharedWithMe = items[2].CheckState == CheckState.Checked;
             // The filter is saved before the refresh because DoesPassFilter and GetLoadWorker
             // reload it from configuration.
             filter.SaveConfig();
