@@ -493,9 +493,9 @@ namespace Opportunity.LogPanel
             // Passing true to SetDataObject keeps the data on the clipboard after the application
             // exits. Paste reads it back as an OpportunityDragItem.
             DataObject transferObject = new DataObject();
-            OpportunityDragItem argssail =
+            OpportunityDragItem dragItem =
                 new OpportunityDragItem(m_viewModule, m_lvwList.SelectionArgs.ToArray());
-            transferObject.SetData(typeof(OpportunityDragItem), argssail);
+            transferObject.SetData(typeof(OpportunityDragItem), dragItem);
             Clipboard.SetDataObject(transferObject, true);
         }
 
@@ -708,14 +708,12 @@ namespace Opportunity.LogPanel
         /// </summary>
         public static string PopulateAssignedTo(ServerCluster.Opportunity.Opportunity opportunity)
         {
-            string _AssignedTo = string.Empty;
             try
             {
                 IList<Guid> assignees = ServerProvider.Server.OpportunityDB.GetAssignees(opportunity.Id);
                 IOrderedEnumerable<string> query = assignees.Select(id => PELDEBEX.Client.Access.Cache.Shared.UserDB.UserFromUserId(id).Name).OrderBy(name => name);
 
-                _AssignedTo = string.Join(", ", query.ToArray());
-                return _AssignedTo;
+                return string.Join(", ", query.ToArray());
             }
             catch
             {
@@ -729,7 +727,6 @@ namespace Opportunity.LogPanel
         /// </summary>
         public static string PopulateLinkedTo(ServerCluster.Opportunity.Opportunity opp)
         {
-            string _LinkedToEntity = string.Empty;
             try
             {
                 List<string> valueArray = new List<string>();
@@ -744,8 +741,7 @@ namespace Opportunity.LogPanel
                     if (item != null)
                         valueArray.Add(item.Name);
                 }
-                _LinkedToEntity = string.Join(", ", valueArray.ToArray());
-                return _LinkedToEntity;
+                return string.Join(", ", valueArray.ToArray());
             }
             catch
             {
@@ -790,14 +786,14 @@ namespace Opportunity.LogPanel
         /// </summary>
         protected override void CustomizeImageColumn(string columnName)
         {
-            RepositoryItemPictureEdit repositoryItemPictureEdit_NoteStatus = new RepositoryItemPictureEdit()
+            RepositoryItemPictureEdit pictureEdit = new RepositoryItemPictureEdit()
             {
                 BorderStyle = DevExpress.XtraEditors.Controls.BorderStyles.NoBorder,
                 SizeMode = DevExpress.XtraEditors.Controls.PictureSizeMode.Clip,
                 Name = "picNote_" + columnName,
             };
 
-            m_lvwList.Columns[columnName].ColumnEdit = repositoryItemPictureEdit_NoteStatus;
+            m_lvwList.Columns[columnName].ColumnEdit = pictureEdit;
 
             m_lvwList.Columns[columnName].Caption = " ";
             m_lvwList.Columns[columnName].Width = 20;
@@ -942,10 +938,10 @@ namespace Opportunity.LogPanel
                 return;
 
             //Get tasks to drop and perform action
-            NewEventArgs<ServerCluster.Task.Task>[] notes = (NewEventArgs<ServerCluster.Task.Task>[])data;
+            NewEventArgs<ServerCluster.Task.Task>[] tasks = (NewEventArgs<ServerCluster.Task.Task>[])data;
 
             Actions.PerformAction(ModuleInfo.Name, "Opportunity.LogPanel.SupportedKeys.LinkTaskItem", this,
-                new LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewEventArgs<ServerCluster.Task.Task>>(opportunityArgs.Item, LinkedItemType.Opportunity, notes, LinkedItemType.Task));
+                new LinkEventArgs<ServerCluster.Opportunity.Opportunity, NewEventArgs<ServerCluster.Task.Task>>(opportunityArgs.Item, LinkedItemType.Opportunity, tasks, LinkedItemType.Task));
         }
 
         #endregion
