@@ -158,8 +158,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             if (!IsArgsVisible(args))
                 return null;
             m_lvwList.AddArgs(args);
-            List<RequestInfo> requestInfoList;
-            requestInfoList = new List<RequestInfo>();
+            List<RequestInfo> requestInfoList = new List<RequestInfo>();
             // After the row is added, an Accept request for the new item is sent through the
             // "Opportunity" action channel, using the plural type name ("Opportunitys") as the
             // target.
@@ -340,17 +339,17 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
         }
         private EventArgs HandleNewEmail(string key, object sender, EventArgs e)
         {
-            var nearg = (LinkEventArgs
+            var linkArgs = (LinkEventArgs
                 <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewEmailEventArgs>)e;
             // If linking an e-mail fails, the error is logged and shown to the user instead of
             // being thrown into the action dispatcher.
             try
             {
-                var loadWorker = new LinkWorker
+                var linkWorker = new LinkWorker
                     <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewEmailEventArgs>(m_lvwList);
                 // The LinkWorker runs against the list and uses the main form as the owner of its
                 // UI.
-                loadWorker.Run(nearg, true, false, Global.Global.FrmMain);
+                linkWorker.Run(linkArgs, true, false, Global.Global.FrmMain);
             }
             catch (Exception ex)
             {
@@ -363,15 +362,15 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
         }
         private EventArgs HandleNewCalendar(string key, object sender, EventArgs e)
         {
-            var nearg = (LinkEventArgs
+            var linkArgs = (LinkEventArgs
                 <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewCalendarEventArgs>)e;
             try
             {
                 // Calendar links follow the same worker pattern as e-mails, with the same error
                 // handling.
-                var loadWorker = new LinkWorker
+                var linkWorker = new LinkWorker
                    <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewCalendarEventArgs>(m_lvwList);
-                loadWorker.Run(nearg, true, false, Global.Global.FrmMain);
+                linkWorker.Run(linkArgs, true, false, Global.Global.FrmMain);
             }
             catch (Exception ex)
             {
@@ -384,15 +383,15 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
         }
         private EventArgs HandleNewNote(string key, object sender, EventArgs e)
         {
-            var nearg = (LinkEventArgs
+            var linkArgs = (LinkEventArgs
                 <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewNoteEventArgs>)e;
             try
             {
                 // Note links follow the same worker pattern as e-mails, with the same error
                 // handling.
-                var loadWorker = new LinkWorker
+                var linkWorker = new LinkWorker
                    <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewNoteEventArgs>(m_lvwList);
-                loadWorker.Run(nearg, true, false, Global.Global.FrmMain);
+                linkWorker.Run(linkArgs, true, false, Global.Global.FrmMain);
             }
             catch (Exception ex)
             {
@@ -406,14 +405,14 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
         private EventArgs HandleNewTask(string key, object sender, EventArgs e)
         {
 
-            var nearg = (LinkEventArgs
+            var linkArgs = (LinkEventArgs
                 <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewEventArgs<PELDEBEX.ServerCluster.Task.Task>>)e;
             try
             {
                 // Task links use the generic task event args as the linked type.
-                var loadWorker = new LinkWorker
+                var linkWorker = new LinkWorker
                     <PELDEBEX.ServerCluster.Opportunity.Opportunity, NewEventArgs<PELDEBEX.ServerCluster.Task.Task>>(m_lvwList);
-                loadWorker.Run(nearg, true, false, Global.Global.FrmMain);
+                linkWorker.Run(linkArgs, true, false, Global.Global.FrmMain);
             }
             catch (Exception ex)
             {
@@ -488,23 +487,23 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
 
             // Users are listed sorted by name for the chooser.
             IList<Tuple<string, Guid>> userNameIdPairs = UserDB.ReadAll().Select(x => new Tuple<string, Guid>(x.Name, x.Id)).OrderBy(x => x.Item1).ToList();
-            using (var rf = new FrmChooseUser(userNameIdPairs))
+            using (var dialog = new FrmChooseUser(userNameIdPairs))
             {
                 // The dialog is pre-filled with the assignees of the first selected item only. If
                 // several items are selected, all of them then get that same set.
-                rf.SetSelectedUsers(ServerProvider.Server.OpportunityDB.GetAssignees(Selection.First().Item.Id));
-                if (rf.ShowDialog(Global.Global.FrmMain) == DialogResult.OK)
+                dialog.SetSelectedUsers(ServerProvider.Server.OpportunityDB.GetAssignees(Selection.First().Item.Id));
+                if (dialog.ShowDialog(Global.Global.FrmMain) == DialogResult.OK)
                 {
-                    List<Guid> selectedUsers = rf.GetSelectedUsers();
-                    foreach (NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity> abj in Selection)
+                    List<Guid> selectedUsers = dialog.GetSelectedUsers();
+                    foreach (NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity> args in Selection)
                     {
-                        PELDEBEX.ServerCluster.Opportunity.Opportunity by = abj.Item;
+                        PELDEBEX.ServerCluster.Opportunity.Opportunity opportunity = args.Item;
                         // The server is updated only for owned items. The local AssignedTo is set
                         // for all of them, and the check above already ensures that every item is
                         // owned.
-                        if (by.OwnerId == Global.Global.LoginUserId)
-                            base.Server.OpportunityDB.UpdateAssigneees(by.Id, selectedUsers);
-                        by.AssignedTo = selectedUsers;
+                        if (opportunity.OwnerId == Global.Global.LoginUserId)
+                            base.Server.OpportunityDB.UpdateAssigneees(opportunity.Id, selectedUsers);
+                        opportunity.AssignedTo = selectedUsers;
                     }
 
                     // The selected rows are redrawn so the Assign To column shows the new names.
@@ -521,14 +520,14 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             PELDEBEX.ServerCluster.Opportunity.Opportunity opp = Selection.First().Item;
 
             // Get possible link collection
-            IList<ItemRelation> lc = ServerProvider.Server.ItemRelationDB.ListAll(Global.Global.LoginUserId, ItemType, opp.Id);
+            IList<ItemRelation> links = ServerProvider.Server.ItemRelationDB.ListAll(Global.Global.LoginUserId, ItemType, opp.Id);
             // if none, then take the shared link collection
-            if (lc.Count == 0)
-                lc = ServerProvider.Server.ItemRelationDB.ListAllShared(Global.Global.LoginUserId, ItemType, opp.Id);
+            if (links.Count == 0)
+                links = ServerProvider.Server.ItemRelationDB.ListAllShared(Global.Global.LoginUserId, ItemType, opp.Id);
 
             // If a relation exists, the left side of the first one is taken as the account to
             // open.
-            ItemRelation itemToUse = lc.FirstOrDefault();
+            ItemRelation itemToUse = links.FirstOrDefault();
 
             // if still none, then is there erroneous data
             if (itemToUse == null)
@@ -590,34 +589,32 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
                 cur = currency.Values.FirstOrDefault(x => x.Id == log.Item.CurrencyId);
             }
             // An unknown currency shows as an empty string rather than DBNull.
-            var currrate = cur == null ? string.Empty : cur.Name;
+            var currencyName = cur == null ? string.Empty : cur.Name;
 
             row["SaleAmountFieldName"] = (log.Item.SaleAmount);
-            row["CurrencyFieldName"] = currrate;
-            var t = _stages.Values.FirstOrDefault(x => x.Id == log.Item.StageId);
-            if (t == null)
+            row["CurrencyFieldName"] = currencyName;
+            var stage = _stages.Values.FirstOrDefault(x => x.Id == log.Item.StageId);
+            if (stage == null)
             {
                 _stages = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
-                t = _stages.Values.FirstOrDefault(x => x.Id == log.Item.StageId);
+                stage = _stages.Values.FirstOrDefault(x => x.Id == log.Item.StageId);
             }
 
-            if (t != null)
+            if (stage != null)
             {
-                string stage = t.Name;
-                row["CurrentStageFieldName"] = (stage);
+                row["CurrentStageFieldName"] = stage.Name;
             }
 
             //Opp Type
-            var typ = _stages.Values.FirstOrDefault(x => x.Id == log.Item.TypeId);
-            if (typ == null)
+            var type = _stages.Values.FirstOrDefault(x => x.Id == log.Item.TypeId);
+            if (type == null)
             {
                 _stages = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
-                typ = _stages.Values.FirstOrDefault(x => x.Id == log.Item.TypeId);
+                type = _stages.Values.FirstOrDefault(x => x.Id == log.Item.TypeId);
             }
-            if (typ != null)
+            if (type != null)
             {
-                string sliderValue = typ.Name;
-                row["ProbFieldName"] = (sliderValue);
+                row["ProbFieldName"] = type.Name;
             }
 
             //Opp Owner
@@ -626,12 +623,12 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             row["OwnerFieldName"] = owner == null ? "" : owner.Name;
 
             //Assign to
-            IEntityItem[] opportunityItems = (log.Item.AssignedTo ?? Enumerable.Empty<Guid>()).Select(x => CommonDB.GetEntityItem(new EntityBase(EntityType.User, x))).Where(x => x != null).ToArray();
-            row["AssignToFieldName"] = (string.Join(",", opportunityItems.Select(x => x.Name)));
+            IEntityItem[] assignees = (log.Item.AssignedTo ?? Enumerable.Empty<Guid>()).Select(x => CommonDB.GetEntityItem(new EntityBase(EntityType.User, x))).Where(x => x != null).ToArray();
+            row["AssignToFieldName"] = (string.Join(",", assignees.Select(x => x.Name)));
 
             //AccountMapping
             IEntityItem[] entityItems = log.Item.LinkedTo.Select(x => CommonDB.GetEntityItem(new EntityBase(x.EntityType, x.Id))).Where(x => x != null).ToArray();
-            var values = entityItems.OrderBy(x => x.Name).Select(x => x.Name).Select(name => name);
+            var values = entityItems.OrderBy(x => x.Name).Select(x => x.Name);
             row["AccountMappingFieldName"] = (string.Join(",", values));
             return true;
         }
