@@ -50,7 +50,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             m_lvwList.CompareNodeValues += OnCompareNodeValues;
         }
 
-        private void OnCompareNodeValues(object e, DevExpress.XtraTreeList.CompareNodeValuesEventArgs o)
+        private void OnCompareNodeValues(object sender, DevExpress.XtraTreeList.CompareNodeValuesEventArgs e)
         {
 
         }
@@ -105,11 +105,11 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             return false;
         }
 
-        private void OnFilterItemChanged(BarItem e, ServerCluster.Entity.AccessRight o)
+        private void OnFilterItemChanged(BarItem barItem, ServerCluster.Entity.AccessRight accessRight)
         {
             // Every entry under the filter menu is assumed to be a BarCheckItem whose Tag is its
             // CommandInfo. The caption id is what tells the three filters apart.
-            foreach (LinkPersistInfo info in ((BarLinkContainerItem)FilterMenuItem).LinksPersistInfo)
+            foreach (LinkPersistInfo info in FilterMenuItem.LinksPersistInfo)
             {
                 var item = (BarCheckItem)info.Item;
                 var cmd = (CommandInfo)item.Tag;
@@ -147,7 +147,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
 			AddCommandButton("IDS_PASTE", "IDS_PASTE", ControlIconList.Paste, false, false, OnPaste, CanExecuteIfOneSelected, ServerCluster.Entity.AccessRight.Create);
 
             m_cmdDelete = AddCommandButton("IDS_REMOVE", "IDS_TOOLTIP_DELETE_SALES", ControlIconList.Delete, false, false,
-                () => Remove(), CanExecuteIfSelected, ServerCluster.Entity.AccessRight.Delete);
+                Remove, CanExecuteIfSelected, ServerCluster.Entity.AccessRight.Delete);
 
             // Stages and currencies are loaded last. GetLoadWorker, IsArgsVisible and GetDataRow
             // all read these dictionaries, so this has to run before any data is loaded.
@@ -275,9 +275,9 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
                 _currencies = ServerProvider.Server.CurrencyDB.LoadAll();
                 currency = _currencies.Values.FirstOrDefault(x => x.Id == log.Item.CurrencyId);
             }
-            var signCurrency = currency == null ? string.Empty : currency.Name;
+            var currencyName = currency == null ? string.Empty : currency.Name;
             row["SALES"] = log.Item.SaleAmount;
-            row["CURRENCY"] = signCurrency;
+            row["CURRENCY"] = currencyName;
             // A stage unknown to the cache triggers one reload. If it stays unknown, the STAGE
             // cell is left unset.
             var stage = _stages.Values.FirstOrDefault(t => t.Id == log.Item.StageId);
@@ -288,8 +288,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             }
             if (stage != null)
             {
-                string NameStage = stage.Name;
-                row["STAGE"] = NameStage;
+                row["STAGE"] = stage.Name;
             }
             // Opportunity types are looked up in the same property dictionary as stages, with the
             // same reload-once rule.
@@ -301,8 +300,7 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             }
             if (type != null)
             {
-                string NameStage = type.Name;
-                row["TYPE"] = NameStage;
+                row["TYPE"] = type.Name;
             }
             // An unknown owner shows as an empty name.
             var user = UserDB.UserFromUserId(log.Item.OwnerId);
@@ -376,12 +374,12 @@ namespace PELDEBEX.Client.Opportunity.LogPanel
             var obj = (NewEventArgs<PELDEBEX.ServerCluster.Opportunity.Opportunity>)e;
 
             // Updates made by other users are ignored here and yield no event args.
-            if (obj.UserId != PELDEBEX.Client.Global.Global.LoginUserId) return null;
+            if (obj.UserId != Global.Global.LoginUserId) return null;
 
             var args = m_lvwList.FindArgs(obj.UID);
             // Stages are reloaded on every update so that a stage defined after the panel opened
             // can still be matched.
-            var stages = PELDEBEX.Client.Access.Proxy.ServerProvider.Server.OpportunityPropertyDB.LoadAll();
+            var stages = ServerProvider.Server.OpportunityPropertyDB.LoadAll();
             // A stage id that the stages do not hold gives null.
             OpportunityProperty stage;
             stages.TryGetValue(obj.Item.StageId, out stage);
