@@ -189,7 +189,7 @@ namespace PELDEBEX.Tests
             Assert.Equal(OfficeFitOut, Server.ItemRelationDB.ListAll(ItemType.Email, email.Id).Single().LeftId);
             Assert.Equal(OfficeFitOut, Server.ItemRelationDB.ListAll(ItemType.Task, task.Id).Single().LeftId);
 
-            EditData(json => Opportunity(json, "Warehouse scanners")["IsRemoved"] = true, () => true);
+            RemoveInData("Warehouse scanners");
             Assert.StartsWith("Link failed|", Answer(() => DropOn(panel, "Warehouse scanners", Data(typeof(NewEmailEventArgs), new NewEmailEventArgs(email, Alice, true))), Reply(DialogResult.OK)));
         }
 

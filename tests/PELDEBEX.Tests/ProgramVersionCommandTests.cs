@@ -191,7 +191,7 @@ namespace PELDEBEX.Tests
             Facade.Drop(panel, data, new TreeListParam(stale));
             Assert.Empty(Server.ItemRelationDB.ListAll(ItemType.Email, email.Id));
 
-            EditData(json => Opportunity(json, "Office fit-out")["IsRemoved"] = true, () => true);
+            RemoveInData("Office fit-out");
             Assert.StartsWith("Link failed|", Answer(() => DropOn(panel, "Office fit-out", data), Reply(DialogResult.OK)));
             Assert.Empty(Server.ItemRelationDB.ListAll(ItemType.Email, email.Id));
         }

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Config;
 using PELDEBEX.Client.Framework;
+using PELDEBEX.ServerCluster.Client;
 using Newtonsoft.Json.Linq;
 using PELDEBEX.Server.Stub;
 using Xunit;
@@ -71,6 +72,19 @@ namespace PELDEBEX.Tests
             change(json);
             File.WriteAllText(DataFile, json.ToString());
             PumpUntil(taken);
+        }
+
+        /// <summary>Marks the opportunity removed in the data file and waits, without pumping (the list keeps its row), until the server has read it.</summary>
+        protected void RemoveInData(string name)
+        {
+            using (var read = new System.Threading.ManualResetEventSlim())
+            {
+                EventHandler<ServerMessageEventArgs> handler = (s, e) => read.Set();
+                Server.MessageReceived += handler;
+                EditData(json => Opportunity(json, name)["IsRemoved"] = true, () => true);
+                Assert.True(read.Wait(10000));
+                Server.MessageReceived -= handler;
+            }
         }
 
         protected static JObject Opportunity(JObject json, string name)
